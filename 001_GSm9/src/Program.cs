@@ -67,13 +67,13 @@ namespace GS_m9 {
             lambda[1] = Double.Parse(args[1]);
             lambda[2] = Double.Parse(args[2]);
             lambda[3] = Double.Parse(args[3]);
-            // The steps run in order lambda_1, lambda_2, lambda_3, and each step's box is built
-            // from the step before, so this order has to hold; lambda_3 <= 1 keeps at least one
-            // value in [0, 1].
-            if (!(lambda[1] > 0 && lambda[1] < lambda[2] && lambda[2] < lambda[3] && lambda[3] <= 1)) {
+            // The steps run in order lambda_1, lambda_2, lambda_3, each on a finer grid inside a
+            // box built from the step before, so the steps must shrink; lambda_1 <= 1 keeps at
+            // least one value in [0, 1].
+            if (!(lambda[1] <= 1 && lambda[1] > lambda[2] && lambda[2] > lambda[3] && lambda[3] > 0)) {
                 Console.WriteLine("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
                 Console.WriteLine("! Usage:                                      !");
-                Console.WriteLine("! 0 < lambda_1 < lambda_2 < lambda_3<=1       !");
+                Console.WriteLine("! 1 >= lambda_1 > lambda_2 > lambda_3 > 0     !");
                 Console.WriteLine("!                                             !");
                 Console.WriteLine("! Program will abort now.                     !");
                 Console.WriteLine("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
@@ -380,7 +380,7 @@ namespace GS_m9 {
             Console.WriteLine("\n**********Step 3:**********");
             for (i = 1; i <= nj; i++) {
                 // Step 3 narrows the box to half-width lambda_2 around the best plan so far and
-                // uses step lambda_3, which is why the lambdas must strictly increase as checked
+                // uses step lambda_3, which is why the lambdas must strictly decrease as checked
                 // at startup.
                 xl_temp[3, i] = S[i] - lambda[2];
                 if (xl_temp[3, i] < 0) xl_temp[3, i] = 0;
@@ -502,7 +502,7 @@ namespace GS_m9 {
             double nsum = 0, X = 0, CapSum = 0;
             double Y = 0,th=0;
             double YperA = 0;
-            int n_outsources = 0;
+            int n_outsources = ni;
             // The log names the run after the input file without its ".txt" suffix; names without
             // it are used whole.
             int o = TestDataFile.IndexOf(".txt");
@@ -533,7 +533,7 @@ namespace GS_m9 {
                     // 1; Convert.ToInt16 rounds them before the compare.
                     if (Convert.ToInt16(xu[i, j]) == 1) {
                         Y += a[i];
-                        n_outsources++;
+                        n_outsources--;
                     }
                 }
             }

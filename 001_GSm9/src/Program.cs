@@ -463,12 +463,13 @@ namespace GS_m9 {
             Console.WriteLine("Run Termination Time            : " + EndingTime);
             
             double[] temp_runtime = new double[2];
-            // These times count seconds since midnight, so a run that crosses midnight gives a
-            // negative duration.
+            // These times count seconds since midnight, so a run that crosses midnight gets one
+            // day added.
             temp_runtime[0] = (double)(StartingTime.Hour * 3600 + StartingTime.Minute * 60 + StartingTime.Second + (StartingTime.Millisecond / 1000));
             temp_runtime[1] = (double)(EndingTime.Hour * 3600 + EndingTime.Minute * 60 + EndingTime.Second + (EndingTime.Millisecond / 1000));
 
             double Runsec = temp_runtime[1] - temp_runtime[0];
+            if (Runsec < 0) Runsec += 24 * 3600;
             double Plansec = (double)(ElapsetimeArray[0].Hours * 3600 + ElapsetimeArray[0].Minutes * 60 + ElapsetimeArray[0].Seconds + (ElapsetimeArray[0].Milliseconds / 1000));
            
             Console.WriteLine("Run Duration                    : " + Runsec.ToString("#0") + " sec.");

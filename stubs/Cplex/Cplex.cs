@@ -33,10 +33,10 @@ namespace ILOG.CPLEX {
 
         Solver solver = Solver.CreateSolver("SCIP");
         MPSolverParameters parameters = new MPSolverParameters();
-        TextWriter output;
         Solver.ResultStatus status = Solver.ResultStatus.NOT_SOLVED;
 
-        public void SetOut(TextWriter writer) { output = writer; }
+        // The OR-Tools solver writes no log unless asked, so there is nothing to silence.
+        public void SetOut(TextWriter writer) { }
 
         public INumVar NumVar(double lb, double ub, NumVarType type, string name) {
             return new Var { Variable = solver.MakeIntVar(lb, ub, name) };
@@ -64,7 +64,6 @@ namespace ILOG.CPLEX {
 
         public bool Solve() {
             status = solver.Solve(parameters);
-            if (output != null) output.WriteLine("MIP status: " + status);
             return IsPrimalFeasible();
         }
 

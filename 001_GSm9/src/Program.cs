@@ -465,12 +465,12 @@ namespace GS_m9 {
             double[] temp_runtime = new double[2];
             // These times count seconds since midnight, so a run that crosses midnight gets one
             // day added.
-            temp_runtime[0] = (double)(StartingTime.Hour * 3600 + StartingTime.Minute * 60 + StartingTime.Second + (StartingTime.Millisecond / 1000));
-            temp_runtime[1] = (double)(EndingTime.Hour * 3600 + EndingTime.Minute * 60 + EndingTime.Second + (EndingTime.Millisecond / 1000));
+            temp_runtime[0] = (double)(StartingTime.Hour * 3600 + StartingTime.Minute * 60 + StartingTime.Second + (StartingTime.Millisecond / 1000.0));
+            temp_runtime[1] = (double)(EndingTime.Hour * 3600 + EndingTime.Minute * 60 + EndingTime.Second + (EndingTime.Millisecond / 1000.0));
 
             double Runsec = temp_runtime[1] - temp_runtime[0];
             if (Runsec < 0) Runsec += 24 * 3600;
-            double Plansec = (double)(ElapsetimeArray[0].Hours * 3600 + ElapsetimeArray[0].Minutes * 60 + ElapsetimeArray[0].Seconds + (ElapsetimeArray[0].Milliseconds / 1000));
+            double Plansec = (double)(ElapsetimeArray[0].Hours * 3600 + ElapsetimeArray[0].Minutes * 60 + ElapsetimeArray[0].Seconds + (ElapsetimeArray[0].Milliseconds / 1000.0));
            
             Console.WriteLine("Run Duration                    : " + Runsec.ToString("#0") + " sec.");
             Console.WriteLine("CPU time consumed by Cplex calls: " + Plansec.ToString("#0") + " sec.");
@@ -522,11 +522,11 @@ namespace GS_m9 {
                 // Capacities are stored 0-based and unit costs 1-based, so facility j pairs f[j -
                 // 1] with k1[j].
                 CapSum += f[j - 1];
-                th += S[j] * k1[j];
+                th += S[j] * f[j - 1];
             }
-            // th becomes the budget spent on S as a percentage of the sum of all unit costs; the
-            // check avoids dividing by zero when every cost is 0.
-            if (X > 0) th = 100 * th / X;
+            // th becomes the capacity cut by S as a percentage of the total capacity; the check
+            // avoids dividing by zero when every capacity is 0.
+            if (CapSum > 0) th = 100 * th / CapSum;
 
             for (i = 0; i < ni; i++) {
                 for (j = 0; j < nj; j++) {

@@ -279,8 +279,8 @@ namespace MS_SSS {
 			System.Console.WriteLine("Run Termination Time               : " + RunTerminationTime);
 
 			double[] sec_array = new double[2];
-			sec_array[0] = RunStartTime.Hour*3600 + RunStartTime.Minute*60 + RunStartTime.Second + RunStartTime.Millisecond/1000;
-			sec_array[1] = RunTerminationTime.Hour*3600 + RunTerminationTime.Minute*60 + RunTerminationTime.Second + RunTerminationTime.Millisecond/1000;
+			sec_array[0] = RunStartTime.Hour*3600 + RunStartTime.Minute*60 + RunStartTime.Second + RunStartTime.Millisecond/1000.0;
+			sec_array[1] = RunTerminationTime.Hour*3600 + RunTerminationTime.Minute*60 + RunTerminationTime.Second + RunTerminationTime.Millisecond/1000.0;
 	
 			double run_duration;
 			// A termination clock time earlier than the start is taken as a pass over midnight and
@@ -289,7 +289,7 @@ namespace MS_SSS {
 
 			System.Console.WriteLine("Run Duration                       = " + run_duration.ToString("0,0") + " sec.");
 
-			double duration2 = ElapseTimeArray[0].Hours*3600 + ElapseTimeArray[0].Minutes*60 + ElapseTimeArray[0].Seconds + ElapseTimeArray[0].Milliseconds/1000;
+			double duration2 = ElapseTimeArray[0].Hours*3600 + ElapseTimeArray[0].Minutes*60 + ElapseTimeArray[0].Seconds + ElapseTimeArray[0].Milliseconds/1000.0;
 			System.Console.WriteLine("CPU time consumed by Cplex calls   = " + duration2.ToString("0,0") + " sec.");
 			System.Console.WriteLine("Number of CPLEX calls              = " + CPLEX_counter[0].ToString("#,000"));
 			System.Console.WriteLine("Best Run No. (First Run No = 1)    = {0}", PosOFVBest+1);
@@ -348,7 +348,7 @@ namespace MS_SSS {
 			double total_attackcost = 0, total_demand = 0, total_capacity = 0, served_demand = 0, budget_used = 0, capacity_destroyed = 0;
 
 			int no_served_customers =0;
-			int posi_in = inputfile.IndexOf(".");        // Determine the length of the input data file name
+			int posi_in = inputfile.LastIndexOf(".");        // Determine the length of the input data file name
 			if (posi_in < 0) posi_in = inputfile.Length;
 			
 			// Re-solves the assignment for the best attack only to fill estimatedmatrix with the
@@ -360,11 +360,11 @@ namespace MS_SSS {
 			for (i = 0; i < nj; i++) {
 				total_attackcost = total_attackcost + e_attackcost[i];
 				total_capacity = total_capacity + a_capacity[i];
-				// Weights each facility's attack level by its attack cost. Dividing by the total
-				// attack cost turns it into a percentage.
-				capacity_destroyed = capacity_destroyed + BestSolMatrix[PosOFVBest,i+1] * e_attackcost[i];
+				// Weights each facility's attack level by its capacity. Dividing by the total
+				// capacity turns it into a percentage.
+				capacity_destroyed = capacity_destroyed + BestSolMatrix[PosOFVBest,i+1] * a_capacity[i];
 			}
-			if (total_attackcost > 0.0) capacity_destroyed = 100.0 * capacity_destroyed / total_attackcost;
+			if (total_capacity > 0.0) capacity_destroyed = 100.0 * capacity_destroyed / total_capacity;
 
 			for (i = 0; i < ni; i++) {
 				for (j = 0; j < nj; j++) {
@@ -933,7 +933,7 @@ namespace MS_SSS {
                     my_sum2 = my_sum2 + e[j] * y[j];
                 }
 
-                if (my_sum2 / budget < 0.95 * budget)
+                if (my_sum2 / budget < 0.95)
                 {
                     Upscaling2(y, budget, my_sum2, e, n, array, ni, a, d, q, c, c_p, Elapsetime, ElapsetimeArray, small_stepsize, large_stepsize);
                 }

@@ -83,7 +83,7 @@ namespace GS_m9 {
             /////Initialization
             ElapsetimeArray[0]=TimeSpan.Zero;
             StartingTime = DateTime.Now;
-            Elapsetime=StartingTime-StartingTime;//To set it to zero
+            Elapsetime=TimeSpan.Zero;
           
             // The file has a fixed layout: each block comes after a set number of header lines,
             // which the loops below skip, so a change to the layout means changing those counts.
@@ -208,7 +208,7 @@ namespace GS_m9 {
 
             // Index k holds the running attack cost after facilities 1..k have been given their
             // cut fractions; index 0 is unused.
-            double[] CircumstanceA = new double[nj + 1]; // cumulative attack cost of the facilities considered so far
+            double[] CumulativeAttackCost = new double[nj + 1]; // cumulative attack cost of the facilities considered so far
             double[,] xu = new double[ni, nj];
 
             int CplexAttemptNum=0;
@@ -226,45 +226,45 @@ namespace GS_m9 {
             // never cut.
             while (p[1] < xu_temp[1, 1]) {
                 p[1] = p[1] + lambda[1];
-                // CircumstanceA[k] holds the cost of cuts 1..k, so each level adds one term to its
+                // CumulativeAttackCost[k] holds the cost of cuts 1..k, so each level adds one term to its
                 // parent's sum and the outer levels are not summed again.
-                CircumstanceA[1] = p[1] * k1[1];
+                CumulativeAttackCost[1] = p[1] * k1[1];
                 p[2] = xl_temp[1, 2] - lambda[1];
                 while (p[2] < xu_temp[1, 2]) {
                     p[2] = p[2] + lambda[1];
-                    CircumstanceA[2] = CircumstanceA[1] + p[2] * k1[2];
+                    CumulativeAttackCost[2] = CumulativeAttackCost[1] + p[2] * k1[2];
                     p[3] = xl_temp[1, 3] - lambda[1];
                     while (p[3] < xu_temp[1, 3]) {
                         p[3] = p[3] + lambda[1];
-                        CircumstanceA[3] = CircumstanceA[2] + p[3] * k1[3];
+                        CumulativeAttackCost[3] = CumulativeAttackCost[2] + p[3] * k1[3];
                         p[4] = xl_temp[1, 4] - lambda[1];
                         while (p[4] < xu_temp[1, 4]) {
                             p[4] = p[4] + lambda[1];
-                            CircumstanceA[4] = CircumstanceA[3] + p[4] * k1[4];
+                            CumulativeAttackCost[4] = CumulativeAttackCost[3] + p[4] * k1[4];
                             p[5] = xl_temp[1, 5] - lambda[1];
                             while (p[5] < xu_temp[1, 5]) {
                                 p[5] = p[5] + lambda[1];
-                                CircumstanceA[5] = CircumstanceA[4] + p[5] * k1[5];
+                                CumulativeAttackCost[5] = CumulativeAttackCost[4] + p[5] * k1[5];
                                 p[6] = xl_temp[1, 6] - lambda[1];
                                 while (p[6] < xu_temp[1, 6]) {
                                     p[6] = p[6] + lambda[1];
-                                    CircumstanceA[6] = CircumstanceA[5] + p[6] * k1[6];
+                                    CumulativeAttackCost[6] = CumulativeAttackCost[5] + p[6] * k1[6];
                                     p[7] = xl_temp[1, 7] - lambda[1];
                                     while (p[7] < xu_temp[1, 7]) {
                                         p[7] = p[7] + lambda[1];
-                                        CircumstanceA[7] = CircumstanceA[6] + p[7] * k1[7];
+                                        CumulativeAttackCost[7] = CumulativeAttackCost[6] + p[7] * k1[7];
                                         p[8] = xl_temp[1, 8] - lambda[1];
                                         while (p[8] < xu_temp[1, 8]) {
                                             p[8] = p[8] + lambda[1];
-                                            CircumstanceA[8] = CircumstanceA[7] + p[8] * k1[8];
+                                            CumulativeAttackCost[8] = CumulativeAttackCost[7] + p[8] * k1[8];
                                             p[9] = xl_temp[1, 9] - lambda[1];
                                             while (p[9] < xu_temp[1, 9]) {
                                                 p[9] = p[9] + lambda[1];
-                                                CircumstanceA[9] = CircumstanceA[8] + p[9] * k1[9];
+                                                CumulativeAttackCost[9] = CumulativeAttackCost[8] + p[9] * k1[9];
                                                 // Once the running cost passes the budget, larger
                                                 // values of p[9] cost at least as much when k1[9] is
                                                 // not negative, so the innermost loop stops here.
-                                                if (CircumstanceA[9] <= Amax) {
+                                                if (CumulativeAttackCost[9] <= Amax) {
                                                     // This starting value only has to exceed every unit
                                                     // cost; if every facility is already fully cut, the
                                                     // sum stays far above Amax and the plan is kept.
@@ -283,7 +283,7 @@ namespace GS_m9 {
                                                     // the solver. With lambda_1 = 0.25, Amax = 10, 9
                                                     // spent so far and a cheapest unit cost of 2, 9 +
                                                     // 0.25 * 2 = 9.5 <= 10, so the plan is skipped.
-                                                    if ((CircumstanceA[9] + lambda[1] * MinimumCj) <= Amax) continue;
+                                                    if ((CumulativeAttackCost[9] + lambda[1] * MinimumCj) <= Amax) continue;
                                                     p[0] = Cal_OFV(p, nj, ni, a, c, f, sc, Dmax, Elapsetime, ElapsetimeArray);
                                                     // Plans are compared on the solver's cost; only a
                                                     // strictly larger value replaces S, so on ties the
@@ -318,47 +318,47 @@ namespace GS_m9 {
             q[1] = xl_temp[2, 1] - lambda[2];
             while (q[1] < xu_temp[2, 1]) {
                 q[1] = q[1] + lambda[2];
-                CircumstanceA[1] = q[1] * k1[1];
+                CumulativeAttackCost[1] = q[1] * k1[1];
                 q[2] = xl_temp[2, 2] - lambda[2];
                 while (q[2] < xu_temp[2, 2]) {
                     q[2] = q[2] + lambda[2];
-                    CircumstanceA[2] = CircumstanceA[1] + q[2] * k1[2];
+                    CumulativeAttackCost[2] = CumulativeAttackCost[1] + q[2] * k1[2];
                     q[3] = xl_temp[2, 3] - lambda[2];
                     while (q[3] < xu_temp[2, 3]) {
                         q[3] = q[3] + lambda[2];
-                        CircumstanceA[3] = CircumstanceA[2] + q[3] * k1[3];
+                        CumulativeAttackCost[3] = CumulativeAttackCost[2] + q[3] * k1[3];
                         q[4] = xl_temp[2, 4] - lambda[2];
                         while (q[4] < xu_temp[2, 4]) {
                             q[4] = q[4] + lambda[2];
-                            CircumstanceA[4] = CircumstanceA[3] + q[4] * k1[4];
+                            CumulativeAttackCost[4] = CumulativeAttackCost[3] + q[4] * k1[4];
                             q[5] = xl_temp[2, 5] - lambda[2];
                             while (q[5] < xu_temp[2, 5]) {
                                 q[5] = q[5] + lambda[2];
-                                CircumstanceA[5] = CircumstanceA[4] + q[5] * k1[5];
+                                CumulativeAttackCost[5] = CumulativeAttackCost[4] + q[5] * k1[5];
                                 q[6] = xl_temp[2, 6] - lambda[2];
                                 while (q[6] < xu_temp[2, 6]) {
                                     q[6] = q[6] + lambda[2];
-                                    CircumstanceA[6] = CircumstanceA[5] + q[6] * k1[6];
+                                    CumulativeAttackCost[6] = CumulativeAttackCost[5] + q[6] * k1[6];
                                     q[7] = xl_temp[2, 7] - lambda[2];
                                     while (q[7] < xu_temp[2, 7]) {
                                         q[7] = q[7] + lambda[2];
-                                        CircumstanceA[7] = CircumstanceA[6] + q[7] * k1[7];
+                                        CumulativeAttackCost[7] = CumulativeAttackCost[6] + q[7] * k1[7];
                                         q[8] = xl_temp[2, 8] - lambda[2];
                                         while (q[8] < xu_temp[2, 8]) {
                                             q[8] = q[8] + lambda[2];
-                                            CircumstanceA[8] = CircumstanceA[7] + q[8] * k1[8];
+                                            CumulativeAttackCost[8] = CumulativeAttackCost[7] + q[8] * k1[8];
                                             q[9] = xl_temp[2, 9] - lambda[2];
                                             while (q[9] < xu_temp[2, 9]) {
                                                 q[9] = q[9] + lambda[2];
-                                                CircumstanceA[9] = CircumstanceA[8] + q[9] * k1[9];
-                                                if (CircumstanceA[9] <= Amax) {
+                                                CumulativeAttackCost[9] = CumulativeAttackCost[8] + q[9] * k1[9];
+                                                if (CumulativeAttackCost[9] <= Amax) {
                                                     double MinimumCj = 100000000000.0;
                                                     for (k = 1; k <= nj; k++) {
                                                         if (q[k] < 1 && k1[k] < MinimumCj) {
                                                             MinimumCj = k1[k];
                                                         }
                                                     }
-                                                    if ((CircumstanceA[9] + lambda[2] * MinimumCj) <= Amax) continue;
+                                                    if ((CumulativeAttackCost[9] + lambda[2] * MinimumCj) <= Amax) continue;
                                                     q[0] = Cal_OFV(q, nj, ni, a, c, f, sc, Dmax, Elapsetime, ElapsetimeArray);
                                                     if (q[0] > S[0]) {
                                                         for (k = 0; k <= nj; k++) {
@@ -390,47 +390,47 @@ namespace GS_m9 {
             r[1] = xl_temp[3, 1] - lambda[3];
             while (r[1] < xu_temp[3, 1]) {
                 r[1] = r[1] + lambda[3];
-                CircumstanceA[1] = r[1] * k1[1];
+                CumulativeAttackCost[1] = r[1] * k1[1];
                 r[2] = xl_temp[3, 2] - lambda[3];
                 while (r[2] < xu_temp[3, 2]) {
                     r[2] = r[2] + lambda[3];
-                    CircumstanceA[2] = CircumstanceA[1] + r[2] * k1[2];
+                    CumulativeAttackCost[2] = CumulativeAttackCost[1] + r[2] * k1[2];
                     r[3] = xl_temp[3, 3] - lambda[3];
                     while (r[3] < xu_temp[3, 3]) {
                         r[3] = r[3] + lambda[3];
-                        CircumstanceA[3] = CircumstanceA[2] + r[3] * k1[3];
+                        CumulativeAttackCost[3] = CumulativeAttackCost[2] + r[3] * k1[3];
                         r[4] = xl_temp[3, 4] - lambda[3];
                         while (r[4] < xu_temp[3, 4]) {
                             r[4] = r[4] + lambda[3];
-                            CircumstanceA[4] = CircumstanceA[3] + r[4] * k1[4];
+                            CumulativeAttackCost[4] = CumulativeAttackCost[3] + r[4] * k1[4];
                             r[5] = xl_temp[3, 5] - lambda[3];
                             while (r[5] < xu_temp[3, 5]) {
                                 r[5] = r[5] + lambda[3];
-                                CircumstanceA[5] = CircumstanceA[4] + r[5] * k1[5];
+                                CumulativeAttackCost[5] = CumulativeAttackCost[4] + r[5] * k1[5];
                                 r[6] = xl_temp[3, 6] - lambda[3];
                                 while (r[6] < xu_temp[3, 6]) {
                                     r[6] = r[6] + lambda[3];
-                                    CircumstanceA[6] = CircumstanceA[5] + r[6] * k1[6];
+                                    CumulativeAttackCost[6] = CumulativeAttackCost[5] + r[6] * k1[6];
                                     r[7] = xl_temp[3, 7] - lambda[3];
                                     while (r[7] < xu_temp[3, 7]) {
                                         r[7] = r[7] + lambda[3];
-                                        CircumstanceA[7] = CircumstanceA[6] + r[7] * k1[7];
+                                        CumulativeAttackCost[7] = CumulativeAttackCost[6] + r[7] * k1[7];
                                         r[8] = xl_temp[3, 8] - lambda[3];
                                         while (r[8] < xu_temp[3, 8]) {
                                             r[8] = r[8] + lambda[3];
-                                            CircumstanceA[8] = CircumstanceA[7] + r[8] * k1[8];
+                                            CumulativeAttackCost[8] = CumulativeAttackCost[7] + r[8] * k1[8];
                                             r[9] = xl_temp[3, 9] - lambda[3];
                                             while (r[9] < xu_temp[3, 9]) {
                                                 r[9] = r[9] + lambda[3];
-                                                CircumstanceA[9] = CircumstanceA[8] + r[9] * k1[9];
-                                                if (CircumstanceA[9] <= Amax) {
+                                                CumulativeAttackCost[9] = CumulativeAttackCost[8] + r[9] * k1[9];
+                                                if (CumulativeAttackCost[9] <= Amax) {
                                                     double MinimumCj = 100000000000.0;
                                                     for (k = 1; k <= nj; k++) {
                                                         if (r[k] < 1 && k1[k] < MinimumCj) {
                                                             MinimumCj = k1[k];
                                                         }
                                                     }
-                                                    if ((CircumstanceA[9] + lambda[3] * MinimumCj) <= Amax) continue;
+                                                    if ((CumulativeAttackCost[9] + lambda[3] * MinimumCj) <= Amax) continue;
                                                     r[0] = Cal_OFV(r, nj, ni, a, c, f, sc, Dmax, Elapsetime, ElapsetimeArray);
                                                     if (r[0] > S[0]) {
                                                         for (k = 0; k <= nj; k++) {
@@ -465,12 +465,12 @@ namespace GS_m9 {
             double[] temp_runtime = new double[2];
             // These times count seconds since midnight, so a run that crosses midnight gets one
             // day added.
-            temp_runtime[0] = (double)(StartingTime.Hour * 3600 + StartingTime.Minute * 60 + StartingTime.Second + (StartingTime.Millisecond / 1000.0));
-            temp_runtime[1] = (double)(EndingTime.Hour * 3600 + EndingTime.Minute * 60 + EndingTime.Second + (EndingTime.Millisecond / 1000.0));
+            temp_runtime[0] = StartingTime.Hour * 3600 + StartingTime.Minute * 60 + StartingTime.Second + (StartingTime.Millisecond / 1000.0);
+            temp_runtime[1] = EndingTime.Hour * 3600 + EndingTime.Minute * 60 + EndingTime.Second + (EndingTime.Millisecond / 1000.0);
 
             double Runsec = temp_runtime[1] - temp_runtime[0];
             if (Runsec < 0) Runsec += 24 * 3600;
-            double Plansec = (double)(ElapsetimeArray[0].Hours * 3600 + ElapsetimeArray[0].Minutes * 60 + ElapsetimeArray[0].Seconds + (ElapsetimeArray[0].Milliseconds / 1000.0));
+            double Plansec = ElapsetimeArray[0].Hours * 3600 + ElapsetimeArray[0].Minutes * 60 + ElapsetimeArray[0].Seconds + (ElapsetimeArray[0].Milliseconds / 1000.0);
            
             Console.WriteLine("Run Duration                    : " + Runsec.ToString("#0") + " sec.");
             Console.WriteLine("CPU time consumed by Cplex calls: " + Plansec.ToString("#0") + " sec.");
@@ -500,7 +500,7 @@ namespace GS_m9 {
             }
 
 
-            double nsum = 0, X = 0, CapSum = 0;
+            double nsum = 0, CapSum = 0;
             double Y = 0,th=0;
             double YperA = 0;
             int n_outsources = ni;
@@ -511,16 +511,15 @@ namespace GS_m9 {
 
 
             //Solve the third level again at the best attack to obtain the assignment decisions
-            double NewCplexRunsForSpecifyingOutsourcedCusts = Cal_OFV2(S, nj, ni, a, c, f, sc, Dmax, Elapsetime, ElapsetimeArray, xu);                    
+            Cal_OFV2(S, nj, ni, a, c, f, sc, Dmax, Elapsetime, ElapsetimeArray, xu);                    
 
 
             for (i = 0; i < ni; i++) {
                 nsum += a[i];
             }
             for (j = 1; j <= nj; j++) {
-                X += k1[j];
-                // Capacities are stored 0-based and unit costs 1-based, so facility j pairs f[j -
-                // 1] with k1[j].
+                // Capacities are stored 0-based and cuts 1-based, so facility j pairs f[j - 1]
+                // with S[j].
                 CapSum += f[j - 1];
                 th += S[j] * f[j - 1];
             }
@@ -583,18 +582,16 @@ namespace GS_m9 {
         /// Returns the cheapest cost of serving or outsourcing all customers once the capacity cuts
         /// in S are applied; S is 1-based and S[0] is not read.
         /// </summary>
-        static double Cal_OFV(double[] S, int nj, int ni, double[] d, double[,] c, double[] ux, double[] sc, int Dmax,
+        static double Cal_OFV(double[] S, int nj, int ni, double[] d, double[,] c, double[] f, double[] sc, int Dmax,
                                   TimeSpan Elapsetime, TimeSpan[] ElapsetimeArray)
         {
-            double OFV;
-            OFV = SolveThirdLevel(nj, ni, S, d, c, ux, sc, Dmax, Elapsetime, ElapsetimeArray);
-            return OFV;
+            return SolveThirdLevel(nj, ni, S, d, c, f, sc, Dmax, Elapsetime, ElapsetimeArray);
         }
         /// <summary>
         /// Builds and solves a fresh assignment model with binary V[i,j]; the rows limit each
         /// facility's served demand to its remaining capacity and each customer to one facility.
         /// </summary>
-        static double SolveThirdLevel(int nj, int ni, double[] S, double[] d, double[,] c, double[] ux, double[] sc, int Dmax
+        static double SolveThirdLevel(int nj, int ni, double[] S, double[] d, double[,] c, double[] f, double[] sc, int Dmax
                                     ,TimeSpan Elapsetime,TimeSpan [] ElapsetimeArray)
         {
             int i, j;
@@ -624,7 +621,7 @@ namespace GS_m9 {
                 }
                 // The capacity left to facility j is its full capacity times (1 - cut fraction).
                 // Cut vectors are 1-based, so facility j reads S[j + 1].
-                cplex.AddLe(exp[j], ux[j] * (1 - S[(j + 1)]), name[j]);               
+                cplex.AddLe(exp[j], f[j] * (1 - S[(j + 1)]), name[j]);               
             }            
             ILinearNumExpr[] exp2 = new ILinearNumExpr[ni];
             for (i = 0; i < ni; ++i) {
@@ -686,15 +683,13 @@ namespace GS_m9 {
             }
         }
         //This function is the same as Cal_OFV, but with an extra parameter
-        static double Cal_OFV2(double[] S, int nj, int ni, double[] d, double[,] c, double[] ux, double[] sc, int Dmax
+        static double Cal_OFV2(double[] S, int nj, int ni, double[] d, double[,] c, double[] f, double[] sc, int Dmax
                                     , TimeSpan Elapsetime, TimeSpan[] ElapsetimeArray, double[,] tempV)
         {
-            double OFV;            
-            OFV = SolveThirdLevel2(nj, ni, S, d, c, ux, sc, Dmax, Elapsetime, ElapsetimeArray, tempV);
-            return OFV;
+            return SolveThirdLevel2(nj, ni, S, d, c, f, sc, Dmax, Elapsetime, ElapsetimeArray, tempV);
         }
         //Same as SolveThirdLevel(...), but also returns the assignment matrix in tempV.
-        static double SolveThirdLevel2(int nj, int ni, double[] S, double[] d, double[,] c, double[] ux, double[] sc, int Dmax
+        static double SolveThirdLevel2(int nj, int ni, double[] S, double[] d, double[,] c, double[] f, double[] sc, int Dmax
                                    ,TimeSpan Elapsetime,TimeSpan [] ElapsetimeArray, double [,] tempV)
         {
             int i, j;
@@ -720,7 +715,7 @@ namespace GS_m9 {
                 for (i = 0; i < ni; i++) {
                     exp[j].AddTerm(d[i], v[i, j]);
                 }
-                cplex.AddLe(exp[j], ux[j] * (1 - S[(j + 1)]), name[j]);               
+                cplex.AddLe(exp[j], f[j] * (1 - S[(j + 1)]), name[j]);               
             }            
             ILinearNumExpr[] exp2 = new ILinearNumExpr[ni];
             for (i = 0; i < ni; ++i) {

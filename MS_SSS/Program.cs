@@ -92,8 +92,7 @@ namespace MS_SSS {
                 return (-1);
             }
 
-            string inputfile2 = inputfile;
-            TextReader tr = new StreamReader(inputfile2);
+            TextReader tr = new StreamReader(inputfile);
 			int i, j, ki;
 
             // The input file is read strictly by position: each block of header or caption lines
@@ -345,7 +344,7 @@ namespace MS_SSS {
 			
 
 			// Compute some statistics
-			double total_attackcost = 0, total_demand = 0, total_capacity = 0, served_demand = 0, budget_used = 0, capacity_destroyed = 0;
+			double total_demand = 0, total_capacity = 0, served_demand = 0, budget_used = 0, capacity_destroyed = 0;
 
 			int no_served_customers =0;
 			int posi_in = inputfile.LastIndexOf(".");        // Determine the length of the input data file name
@@ -353,12 +352,11 @@ namespace MS_SSS {
 			
 			// Re-solves the assignment for the best attack only to fill estimatedmatrix with the
 			// 0/1 assignment used by the statistics below.
-			double EA_OBJ_VAL = SolveThirdLevel2(nj, ni, BestSolMatrix, PosOFVBest, q_demand, transportation, a_capacity, c_transportationcost, c_p, estimatedmatrix);
+			SolveThirdLevel2(nj, ni, BestSolMatrix, PosOFVBest, q_demand, transportation, a_capacity, c_transportationcost, c_p, estimatedmatrix);
 			for (j = 0; j < ni; j++) {
 				total_demand = total_demand + q_demand[j];
 			}
 			for (i = 0; i < nj; i++) {
-				total_attackcost = total_attackcost + e_attackcost[i];
 				total_capacity = total_capacity + a_capacity[i];
 				// Weights each facility's attack level by its capacity. Dividing by the total
 				// capacity turns it into a percentage.
@@ -421,7 +419,6 @@ namespace MS_SSS {
 		/// with it. Returns the index of the largest row.
 		/// </summary>
 		private static double SortArray(double[,] Matrix, int k) { // Bubble Sorting
-            double CNC = 0.0;
             double temp, temp2;
             for (int j = 1; j < k; j++) {
                 for (int i = 0; i < k - j; i++) {
@@ -435,8 +432,7 @@ namespace MS_SSS {
                     }
                 }
             }
-            CNC = Matrix[0, 1];
-            return CNC;
+            return Matrix[0, 1];
 		}
 
 		/// <summary>
@@ -448,20 +444,20 @@ namespace MS_SSS {
             double minV = 100000000000.0;
             double maxV = -100000000000.0;
             double secV = 100000000000.0;
-            int indS = 0;
-            int indS2 = 0;
-            int indGS = 0;
+            int indMax = 0;
+            int indMin = 0;
+            int indSec = 0;
             double tempV = 0.0;
             for (int j = 0; j < k; j++) {
                 tempV = MyObj[j];
-                if (tempV > maxV) { maxV = tempV; indS = j; }
+                if (tempV > maxV) { maxV = tempV; indMax = j; }
                 // A new minimum pushes the old minimum down to second place.
-                if (tempV < minV) { secV = minV; indGS = indS2; minV = tempV; indS2 = j; }
-                else if (tempV < secV) { secV = tempV; indGS = j; }
+                if (tempV < minV) { secV = minV; indSec = indMin; minV = tempV; indMin = j; }
+                else if (tempV < secV) { secV = tempV; indSec = j; }
             }
-            index_array[0] = indS;
-            index_array[1] = indS2;
-            index_array[2] = indGS;
+            index_array[0] = indMax;
+            index_array[1] = indMin;
+            index_array[2] = indSec;
 		}
 
 		/// <summary>
@@ -745,7 +741,7 @@ namespace MS_SSS {
 
             double MyfV;
             bool is_convergence_reached = false;
-            double MinSquared = 0;
+            double MaxSquared = 0;
 			int j = 0;
             for (int i = 0; i < k; i++) {
                 if (i != index_x_s) {
@@ -754,15 +750,15 @@ namespace MS_SSS {
                         double RS = S[i, j] - X_max[j];
                         MyfV = MyfV + RS * RS;
                     }
-                    if (MyfV > MinSquared) MinSquared = MyfV;
+                    if (MyfV > MaxSquared) MaxSquared = MyfV;
                 }
             }
 
             if (phase_no < 2) {
-                if (MinSquared < 0.0000001) is_convergence_reached = true;
+                if (MaxSquared < 0.0000001) is_convergence_reached = true;
             }
             else {
-                if (MinSquared < 0.00000001) is_convergence_reached = true;
+                if (MaxSquared < 0.00000001) is_convergence_reached = true;
             }
             return is_convergence_reached;
 		}
@@ -870,7 +866,7 @@ namespace MS_SSS {
             Random r3 = new Random(SEED + 79);
 
             // Even restarts build the regular simplex and odd restarts build the axis-aligned one.
-            int phase_len = start_no % 2;
+            int simplex_type = start_no % 2;
 
             // Restarts 0 and 1 start from the greedy budget-filling point. Later restarts start
             // from a random point.
@@ -887,7 +883,6 @@ namespace MS_SSS {
             }
 
             if (start_no >= 2) { // random starting point within the attacker's budget
-#region Start_3_3_2222
                 for (int j = 0; j < n; j++)
                 {
                     y[j] = 0.0;
@@ -920,7 +915,6 @@ namespace MS_SSS {
                     // budget.
                     us = E / e[k2];
                     if (us >= 1) us = 1;
-                    else us = us;
                     convert_u = r3.NextDouble();
                     S[0 , k2] = us * convert_u;
                     tempV[k2] = true;
@@ -941,10 +935,9 @@ namespace MS_SSS {
                 {
                     S[0 , j] = y[j];
                 }
-#endregion
             }
 
-            if (phase_len != 1) {
+            if (simplex_type != 1) {
                 for (int i = 1; i < n + 1; i++)
                 {
                     iptemp = -1000000000.0;
@@ -1031,7 +1024,6 @@ namespace MS_SSS {
             double[] xLoc = new double[n];
             double[] x_max = new double[n];
             double[] x_min = new double[n];
-            double[] x_ave = new double[n];
             double[] x_ref = new double[n];
             double[] x_con = new double[n];
             double[] x_exp = new double[n];
@@ -1130,7 +1122,6 @@ namespace MS_SSS {
 					for (j=0; j<n; j++) {
 						x_max[j] = St[index_x_gs,j];
 						x_min[j] = St[index_x_s,j];
-						x_ave[j] = St[index_x_g,j];
 					}
 				}
 
